@@ -1,0 +1,5 @@
+namespace ZalneRa.Bootstrapper;
+
+internal sealed record InstallerProgress(
+    string Message,
+    double? Percent = null);
