@@ -12,7 +12,7 @@ public partial class App : Application
         var mainWindow = new MainWindow(
             e.Args.Any(argument => string.Equals(argument, BootstrapperSettings.UninstallArgument, StringComparison.OrdinalIgnoreCase))
                 ? BootstrapperMode.Uninstall
-                : BootstrapperMode.Install);
+                : BootstrapperMode.InstallOrUpdate);
         MainWindow = mainWindow;
         mainWindow.Show();
     }

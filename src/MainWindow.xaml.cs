@@ -161,6 +161,7 @@ public partial class MainWindow : Window
             TitleStatusText.Text = "Сбой установки.";
             ProgressShell.Visibility = Visibility.Collapsed;
             _operationStarted = false;
+            SetPrompt("[ готово ] >", string.Empty, acceptingPromptInput: true);
         }
     }
 
