@@ -117,6 +117,8 @@ internal static class AuthenticodeSignatureVerifier
     {
         private readonly uint _structSize =
             (uint)Marshal.SizeOf<WinTrustFileInfo>();
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string FilePath;
         private readonly IntPtr _fileHandle = IntPtr.Zero;
         private readonly IntPtr _knownSubject = IntPtr.Zero;
 
@@ -124,9 +126,6 @@ internal static class AuthenticodeSignatureVerifier
         {
             FilePath = filePath;
         }
-
-        [MarshalAs(UnmanagedType.LPWStr)]
-        public string FilePath;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -90,7 +90,7 @@ public partial class MainWindow : Window
         {
             TitleStatusText.Text = "Запускаем установленный ZalneRa...";
 
-            // A false result or an exception falls through to a full install instead of leaving
+            // A false result or a launch failure falls through to a full install instead of leaving
             // the window idle.
             if (_installerService.TryLaunchExistingInstall(out var version))
             {
@@ -107,6 +107,10 @@ public partial class MainWindow : Window
 
             AppendLine("Не удалось найти установленный клиент. Переходим к установке.");
             await BeginInstallOrUpdateAsync();
+        }
+        catch (OperationCanceledException)
+        {
+            // The window was closed during the pause; it is already going away.
         }
         catch (Exception exception)
         {
