@@ -1,8 +1,8 @@
 using System.Diagnostics;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using TextBox = System.Windows.Controls.TextBox;
 
 namespace ZalneRa.Bootstrapper;
 
@@ -229,10 +229,10 @@ public partial class MainWindow : Window
 
     private void AppendLine(string text)
     {
-        TerminalLinesPanel.Children.Add(new System.Windows.Controls.TextBlock
+        TerminalLinesPanel.Children.Add(new TextBlock
         {
             Text = text,
-            Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(156, 255, 172)),
+            Foreground = new SolidColorBrush(Color.FromRgb(156, 255, 172)),
             FontFamily = new FontFamily("Consolas"),
             FontSize = 14,
             Margin = new Thickness(0, 0, 0, 6),
@@ -293,7 +293,7 @@ public partial class MainWindow : Window
         ProgressFill.Width = Math.Max(0, ProgressShell.ActualWidth * (clamped / 100d));
     }
 
-    private async void TerminalInput_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private async void TerminalInput_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key != Key.Enter || !_acceptingPromptInput)
         {
@@ -308,7 +308,7 @@ public partial class MainWindow : Window
         // ignored.
         if (string.IsNullOrWhiteSpace(response))
         {
-            AppendLine($"[ готово ] >");
+            AppendLine("[ готово ] >");
             await BeginInstallOrUpdateAsync();
             return;
         }
@@ -319,7 +319,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void TerminalSurface_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void TerminalSurface_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         // The input is refocused only while the prompt is accepting input.
         if (_acceptingPromptInput)
